@@ -158,7 +158,7 @@ namespace GARSAVIA.BUD01
 					{
 						// なにもしない
 					}
-					catch (System.IO.IOException)
+					catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException || e is NullReferenceException)
 					{
 						// COMポートクローズ
 						if (!IsOpened())

@@ -273,12 +273,13 @@ namespace GARSAVIA.BUD01
 
 						Boolean exists = false;
 
-						ManagementClass cls = new ManagementClass("Win32_PnPEntity");
-						foreach (ManagementObject prop in cls.GetInstances()) {
+						using (ManagementClass cls = new ManagementClass("Win32_PnPEntity"))
+						using (ManagementObjectCollection instances = cls.GetInstances())
+						foreach (ManagementObject prop in instances) using (prop) {
 							object val = prop.GetPropertyValue("Caption");
 							// The name is upper-cased because it is compared case-sensitively
-							// against the device captions.
-							if (val != null && val.ToString().Contains(mComPort.PortName.ToUpper())) {
+							// against the device captions, which end in "(COMn)".
+							if (val != null && val.ToString().Contains("(" + mComPort.PortName.ToUpper() + ")")) {
 								exists = true;
 								break;
 							}

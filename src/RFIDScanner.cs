@@ -233,7 +233,7 @@ namespace GARSAVIA.BUD01
 
 						// リクエストコマンドが、0x23「連続読み出し開始」コマンドの場合は、
 						// タグ情報取得(PUSH通知)を意図している
-						if (reqCmd == 0x23)
+						if (reqCmd == CMD_START_POLLING)
 						{
 							if (DataReceivedHandler != null)
 							{

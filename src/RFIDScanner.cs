@@ -498,9 +498,7 @@ namespace GARSAVIA.BUD01
 				response.ThrowException();
 			}
 
-			var e = DeviceInformation.ValueOf(response.OtherInfo);
-
-			return e;
+			return DeviceInformation.ValueOf(response.OtherInfo);
 		}
 
 		/// <summary>
@@ -733,7 +731,7 @@ namespace GARSAVIA.BUD01
 
 			USBCommandBuilder builder = new USBCommandBuilder(CMD_SET_POLLING_SETTING);
 			builder.AddParameter((Byte)region.RegionCode);
-			builder.AddParameter((Byte)0x00);
+			builder.AddParameter(0x00);
 			builder.AddParameters(region.GetChannelsByte());
 
 			Byte[] command = builder.Build();
@@ -752,7 +750,7 @@ namespace GARSAVIA.BUD01
 			{
 				builder = new USBCommandBuilder(CMD_SET_POLLING_SETTING);
 				builder.AddParameter((Byte)region.RegionCode);
-				builder.AddParameter((Byte)0x01);
+				builder.AddParameter(0x01);
 				builder.AddParameters(region.GetChannelsByte());
 
 				command = builder.Build();
